@@ -3,6 +3,9 @@ using System.Text.Json.Serialization;
 
 namespace PedsBuilder.Services;
 
+/// <summary>Where the pack is installed: the game's mods folder is the one place there is.</summary>
+public enum InstallMode { Mods }
+
 public sealed class PedsSettings
 {
     [JsonPropertyName("gtaPath")] public string GtaPath { get; set; } = "";

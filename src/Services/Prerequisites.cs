@@ -5,6 +5,9 @@ using PedsBuilder.Services.Rpf;
 
 namespace PedsBuilder.Services;
 
+/// <summary>The outcome of one check: Warn never blocks Build, Fail does.</summary>
+public enum CheckState { Pass, Warn, Fail }
+
 /// <summary>One row in the prerequisites checklist.</summary>
 public sealed record Check(string Name, CheckState State, string Detail,
                            string? HelpUrl = null, bool Hidden = false);
