@@ -65,11 +65,11 @@ public static class DlcPack
         else
         {
             bool parent = Path.GetFileNameWithoutExtension(parts[^1]).EndsWith("_p", StringComparison.OrdinalIgnoreCase);
-            leaf = model + "" + Path.GetExtension(parts[^1]);
+            leaf = model + (parent ? "_p" : "") + Path.GetExtension(parts[^1]);
         }
 
         // A verbatim file is already the archive's stored block, and only its flags say how big it unpacks.
-        if (false)
+        if (unit.Verbatim?.Contains(name) == true)
         {
             var (system, graphics) = unit.Flags[name];
             folder.AddStored(leaf, bytes, system, graphics);
@@ -159,26 +159,27 @@ public static class DlcPack
 
     private static string Item(PedDefinition p)
     {
-        bool f = p.Gender == PedGender.Female;
-        string g = f ? "f" : "m", G = f ? "F" : "M", sex = f ? "female" : "male", Sex = f ? "Female" : "Male", civ = f ? "CIVFEMALE" : "CIVMALE";
+        bool female = p.Gender == PedGender.Female;
+        string move = female ? "move_f@generic" : "move_m@generic", letter = female ? "F" : "M";
+        string sex = female ? "female" : "male", Sex = female ? "Female" : "Male", civ = female ? "CIVFEMALE" : "CIVMALE";
         string streamed = p.IsStreamed ? "true" : "false";
         // " - 1.000000" is odd but is exactly what working packs carry, so it is kept as is.
         return $"""
                 <Item>
                   <Name>{p.ModelName}</Name>
                   <PropsName>null</PropsName>
-                  <ClipDictionaryName>move_{g}@generic</ClipDictionaryName>
+                  <ClipDictionaryName>{move}</ClipDictionaryName>
                   <ExpressionSetName>expr_set_ambient_{sex}</ExpressionSetName>
                   <Pedtype>{civ}</Pedtype>
-                  <MovementClipSet>move_{g}@generic</MovementClipSet>
+                  <MovementClipSet>{move}</MovementClipSet>
                   <StrafeClipSet>move_ped_strafing</StrafeClipSet>
                   <MovementToStrafeClipSet>move_ped_to_strafe</MovementToStrafeClipSet>
                   <InjuredStrafeClipSet>move_strafe_injured</InjuredStrafeClipSet>
                   <FullBodyDamageClipSet>dam_ko</FullBodyDamageClipSet>
                   <AdditiveDamageClipSet>dam_ad</AdditiveDamageClipSet>
-                  <DefaultGestureClipSet>ANIM_GROUP_GESTURE_{G}_GENERIC</DefaultGestureClipSet>
+                  <DefaultGestureClipSet>ANIM_GROUP_GESTURE_{letter}_GENERIC</DefaultGestureClipSet>
                   <FacialClipsetGroupName>facial_clipset_group_gen_{sex}</FacialClipsetGroupName>
-                  <DefaultVisemeClipSet>ANIM_GROUP_VISEMES_{G}_LO</DefaultVisemeClipSet>
+                  <DefaultVisemeClipSet>ANIM_GROUP_VISEMES_{letter}_LO</DefaultVisemeClipSet>
                   <PoseMatcherName>{Sex}</PoseMatcherName>
                   <PoseMatcherProneName>{Sex}_prone</PoseMatcherProneName>
                   <GetupSetHash>NMBS_SLOW_GETUPS</GetupSetHash>
