@@ -18,8 +18,8 @@ public class BuildJobTests
     public async Task BuildInstallsRegistersAndRecordsBothPeds()
     {
         var catalogue = Path.Combine(TestSetup.Home, "catalogue-build");
-        UnitZips.Write(catalogue, "build-a", "Hero A", "pa1b2c3d", "male", false, new() { ["superman/superman.yft"] = RpfTests.Resource(1) });
-        UnitZips.Write(catalogue, "build-b", "Hero B", "pe4f5a6b", "female", true, new() { ["vito/head_000_r.ydd"] = RpfTests.Resource(2) });
+        UnitZips.Write(catalogue, "build-a", "Hero A", "pa1b2c3d", "male", false, new() { ["superman/superman.yft"] = PedsTests.Resource(1) });
+        UnitZips.Write(catalogue, "build-b", "Hero B", "pe4f5a6b", "female", true, new() { ["vito/head_000_r.ydd"] = PedsTests.Resource(2) });
         var gta = Directory.CreateDirectory(Path.Combine(TestSetup.Home, "gta-build")).FullName;
         File.WriteAllText(Path.Combine(gta, "GTA5.exe"), "");
         File.WriteAllText(Path.Combine(gta, "x64a.rpf"), "");

@@ -17,7 +17,7 @@ public class PedsTests
     /// An unpacked resource: RSC7 header, then a payload of the size its flags give. System
     /// 0x08000000 is bit 27 on base 512 (512 bytes), graphics 0x04000000 is bit 26, base×2 (1024).
     /// </summary>
-    static byte[] Resource(int seed)
+    internal static byte[] Resource(int seed)
     {
         var b = new byte[16 + 512 + 1024];
         new Random(seed).NextBytes(b);

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Text;
 using PedsBuilder.Services;
 using PedsBuilder.Services.Rpf;
@@ -7,17 +6,6 @@ namespace PedsBuilder.Tests;
 
 public class RpfTests
 {
-    /// <summary>A resource with a 16-byte RSC7 header and the payload size its flags give (512 + 0 bytes).</summary>
-    internal static byte[] Resource(byte fill)
-    {
-        var r = new byte[16 + 512];
-        BinaryPrimitives.WriteUInt32LittleEndian(r, Rsc7.Magic);
-        BinaryPrimitives.WriteUInt32LittleEndian(r.AsSpan(4), 165);
-        BinaryPrimitives.WriteUInt32LittleEndian(r.AsSpan(8), 0x08000000);
-        r.AsSpan(16).Fill(fill);
-        return r;
-    }
-
     /// <summary>A stand-in update.rpf: the list, another file beside it and a nested archive.</summary>
     internal static void WriteUpdateRpf(string path, string dlclist)
     {
@@ -40,7 +28,7 @@ public class RpfTests
         var nested = new RpfBuilder();
         nested.Root.Add("alpha.ymt", Encoding.UTF8.GetBytes("<alpha/>"), compress: true);
         nested.Root.Folder("streamed_ped").Add("head_000_r.txt", Encoding.UTF8.GetBytes(new string('h', 5000)), compress: true);
-        var resource = Resource(7);
+        var resource = PedsTests.Resource(7);
         nested.Root.AddResource("Zed.ydd", resource);
 
         var pack = new RpfBuilder();
