@@ -93,8 +93,7 @@ public sealed class RpfReader : IDisposable
     {
         var stored = ExtractStored(f);
         if (!decompress || !f.IsCompressed) return stored;
-        if (!f.IsResource) return Inflate(stored, 0);
-        if (!Rsc7.IsResourceFile(stored)) return Inflate(stored, 0);
+        if (!f.IsResource || !Rsc7.IsResourceFile(stored)) return Inflate(stored, 0);
 
         var payload = Inflate(stored, 16);
         var whole = new byte[16 + payload.Length];
