@@ -148,4 +148,39 @@ public class PedsTests
         var p = Assert.Single(back.Peds);
         Assert.Equal(("p1", "1.0.2", "Solo", "Solo Hero", "OldSolo"), (p.PedId, p.Version, p.ModelName, p.DisplayName, p.LegacyModel));
     }
+
+    [Fact]
+    public void ResourceLongerThanTheSizeFieldKeepsItsLengthInTheHeader()
+    {
+        // System flags: base 64 KB (shift 7), one page of base×256 = 16 MB; version 0x23 in the top nibbles.
+        var big = new byte[16 + (16 << 20)];
+        new Random(3).NextBytes(big);
+        BinaryPrimitives.WriteUInt32LittleEndian(big, 0x37435352);
+        BinaryPrimitives.WriteUInt32LittleEndian(big.AsSpan(4), 0x23);
+        BinaryPrimitives.WriteUInt32LittleEndian(big.AsSpan(8), 0x20000017);
+        BinaryPrimitives.WriteUInt32LittleEndian(big.AsSpan(12), 0x30000000);
+        var unit = new PedUnit(new PedDefinition { ModelName = "Hulk" }, new() { ["hulk.ytd"] = big });
+
+        string path = Path.Combine(Directory.CreateDirectory(Dir).FullName, "large.rpf");
+        File.WriteAllBytes(path, DlcPack.Build([unit], false));
+        using var top = RpfReader.Open(path);
+        var peds = top.Find("peds.rpf")!;
+        using var inner = RpfReader.OpenNested(top, peds);
+        var f = inner.Find("Hulk.ytd")!;
+
+        var entry = new byte[16];
+        var header = new byte[16];
+        using (var file = File.OpenRead(path))
+        {
+            file.Position = peds.Offset + 16 + (inner.Entries.ToList().IndexOf(f) + 1) * 16;
+            file.ReadExactly(entry);
+            file.Position = peds.Offset + f.Offset;
+            file.ReadExactly(header);
+        }
+        Assert.Equal(0xFFFFFF, entry[2] | entry[3] << 8 | entry[4] << 16);
+        Assert.True(f.CompressedSize > 0xFFFFFF);
+        Assert.Equal(f.CompressedSize, header[7] | header[14] << 8 | header[5] << 16 | header[2] << 24);
+        Assert.Equal(f.CompressedSize, inner.ExtractStored(f).Length);
+        Assert.Equal(big, inner.Extract(f));
+    }
 }

@@ -100,8 +100,8 @@ public class RpfTests
     [Fact]
     public void DlcListRegistersOnceAndRollsBack()
     {
-        var backup = Path.Combine(AppPaths.Root, "dlclist.original.xml");
-        File.Delete(backup);
+        AppPaths.EnsureCreated();
+        File.Delete(Path.Combine(AppPaths.Root, "dlclist.original.xml"));
         const string list = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<SMandatoryPacksData>\n\t<Paths>\n" +
                             "\t\t<Item>platform:/dlcPacks/mpBase/</Item>\n\t\t<Item>dlcpacks:\\mpchristmas\\</Item>\n\t</Paths>\n</SMandatoryPacksData>\n";
         var path = Temp("update.rpf");

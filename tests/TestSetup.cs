@@ -13,12 +13,13 @@ static class TestSetup
     /// <summary>
     /// AppPaths reads the local and roaming app-data folders once per process; on Linux they follow
     /// XDG_DATA_HOME and XDG_CONFIG_HOME, so pointing those at a temp folder before any test runs keeps
-    /// the tests off the real home folder.
+    /// the tests off the real home folder. The folders must exist: for one that doesn't, the runtime
+    /// gives "" and the paths would fall into the current folder.
     /// </summary>
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "local"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "roaming"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, "local")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, "roaming")).FullName);
     }
 }

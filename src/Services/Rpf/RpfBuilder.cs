@@ -58,6 +58,9 @@ public sealed class RpfBuilder
             output.Position = output.Length;
             output.Write(file.Stored);
             output.SetLength(Align(output.Length, 512));
+            if (file.StoredSizeWord == RpfReader.LargeStoredSize)
+                foreach (var (at, shift) in RpfReader.LengthBytes)
+                    output.GetBuffer()[blocks * 512 + at] = (byte)(file.Stored.Length >> shift);
             WriteFileEntry(e, (ushort)nameOffsets[i], file.StoredSizeWord, (uint)blocks, file.IsResource, file.Field8, file.FieldC);
         }
 
@@ -120,12 +123,15 @@ public sealed class RpfFolder(string name)
 
     internal int Count => _folders.Count + _files.Count;
 
-    /// <summary>A plain file, packed or kept as it is.</summary>
+    /// <summary>
+    /// A plain file, packed or kept as it is. Only a resource has a form for a stored size past
+    /// 24 bits, so a packed file that would not fit is kept as it is too.
+    /// </summary>
     public void Add(string name, byte[] bytes, bool compress)
     {
-        if (!compress) { AddArchive(name, bytes); return; }
-        var stored = RpfBuilder.Deflate(bytes);
-        _files[name] = new Item(stored, StoredSize(name, stored), false, (uint)bytes.Length, 0);
+        var stored = compress ? RpfBuilder.Deflate(bytes) : bytes;
+        if (!compress || stored.Length >= RpfReader.LargeStoredSize) { AddArchive(name, bytes); return; }
+        _files[name] = new Item(stored, stored.Length, false, (uint)bytes.Length, 0);
     }
 
     /// <summary>
@@ -138,7 +144,7 @@ public sealed class RpfFolder(string name)
         var stored = new byte[16 + payload.Length];
         bytes.AsSpan(0, 16).CopyTo(stored);
         payload.CopyTo(stored, 16);
-        _files[name] = new Item(stored, StoredSize(name, stored), true, Rsc7.SystemFlags(bytes), Rsc7.GraphicsFlags(bytes));
+        _files[name] = new Item(stored, StoredSize(stored), true, Rsc7.SystemFlags(bytes), Rsc7.GraphicsFlags(bytes));
     }
 
     /// <summary>
@@ -146,7 +152,7 @@ public sealed class RpfFolder(string name)
     /// flags that archive's entry gave it.
     /// </summary>
     public void AddStored(string name, byte[] stored, uint systemFlags, uint graphicsFlags) =>
-        _files[name] = new Item(stored, StoredSize(name, stored), true, systemFlags, graphicsFlags);
+        _files[name] = new Item(stored, StoredSize(stored), true, systemFlags, graphicsFlags);
 
     /// <summary>A nested archive: stored uncompressed, so it can be opened where it lies.</summary>
     public void AddArchive(string name, byte[] bytes) =>
@@ -168,7 +174,9 @@ public sealed class RpfFolder(string name)
             .Concat(_files.Select(f => (f.Key, (RpfFolder?)null, (Item?)f.Value)))
             .OrderBy(c => c.Key.ToLowerInvariant(), StringComparer.Ordinal);
 
-    /// <summary>The table has 24 bits for a stored size.</summary>
-    private static int StoredSize(string name, byte[] stored) =>
-        stored.Length < 0xFFFFFF ? stored.Length : throw new InvalidDataException($"{name} is too large for one archive entry.");
+    /// <summary>
+    /// The table has 24 bits for a stored size; a longer resource block is marked there, and Build
+    /// writes its length into the block's header.
+    /// </summary>
+    private static int StoredSize(byte[] stored) => Math.Min(stored.Length, RpfReader.LargeStoredSize);
 }

@@ -16,6 +16,13 @@ public sealed class RpfReader : IDisposable
     internal const uint Magic = 0x52504637;
     internal const uint DirectoryMarker = 0x7FFFFF00;
 
+    /// <summary>
+    /// A resource block this long or longer has this in its 24-bit size field, and its real
+    /// length in four bytes of its stored header: (byte, shift) from bits 0–7 up to bits 24–31.
+    /// </summary>
+    internal const int LargeStoredSize = 0xFFFFFF;
+    internal static readonly (int At, int Shift)[] LengthBytes = [(7, 0), (14, 8), (5, 16), (2, 24)];
+
     private readonly FileStream _file;
     private readonly long _start;
     private readonly Dictionary<string, RpfFileEntry> _byPath = new(StringComparer.OrdinalIgnoreCase);
@@ -93,11 +100,14 @@ public sealed class RpfReader : IDisposable
     {
         var stored = ExtractStored(f);
         if (!decompress || !f.IsCompressed) return stored;
-        if (!f.IsResource || !Rsc7.IsResourceFile(stored)) return Inflate(stored, 0);
+        // A large block's length overwrote part of its header, so that header is made anew from the entry.
+        var large = f.IsResource && f.CompressedSize >= LargeStoredSize;
+        if (!f.IsResource || !large && !Rsc7.IsResourceFile(stored)) return Inflate(stored, 0);
 
         var payload = Inflate(stored, 16);
         var whole = new byte[16 + payload.Length];
-        stored.AsSpan(0, 16).CopyTo(whole);
+        if (large) Rsc7.WriteHeader(whole, f.Field8, f.FieldC);
+        else stored.AsSpan(0, 16).CopyTo(whole);
         payload.CopyTo(whole, 16);
         return whole;
     }
@@ -115,20 +125,28 @@ public sealed class RpfReader : IDisposable
 
     public void Dispose() => _file.Dispose();
 
-    private static RpfEntry ParseEntry(ReadOnlySpan<byte> e, ReadOnlySpan<byte> names, int index)
+    private RpfEntry ParseEntry(ReadOnlySpan<byte> e, ReadOnlySpan<byte> names, int index)
     {
         var kind = BinaryPrimitives.ReadUInt32LittleEndian(e[4..]);
         if (kind == DirectoryMarker)
             return new RpfDirectoryEntry { Name = NameAt(names, BinaryPrimitives.ReadUInt32LittleEndian(e)), Index = index };
 
         var blocks = e[5] | e[6] << 8 | e[7] << 16;
+        var size = e[2] | e[3] << 8 | e[4] << 16;
+        var resource = (kind & 0x80000000) != 0;
+        var offset = (blocks & 0x7FFFFF) * 512L;
+        if (resource && size == LargeStoredSize)
+        {
+            var header = Read(_start + offset, 16);
+            size = LengthBytes.Sum(b => header[b.At] << b.Shift);
+        }
         return new RpfFileEntry
         {
             Name = NameAt(names, BinaryPrimitives.ReadUInt16LittleEndian(e)),
             Index = index,
-            CompressedSize = e[2] | e[3] << 8 | e[4] << 16,
-            IsResource = (kind & 0x80000000) != 0,
-            Offset = (blocks & 0x7FFFFF) * 512L,
+            CompressedSize = size,
+            IsResource = resource,
+            Offset = offset,
             Field8 = BinaryPrimitives.ReadUInt32LittleEndian(e[8..]),
             FieldC = BinaryPrimitives.ReadUInt32LittleEndian(e[12..]),
         };

@@ -19,6 +19,18 @@ public static class Rsc7
     public static uint GraphicsFlags(byte[] data) => BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(12));
 
     /// <summary>
+    /// A header made from the two flags words alone; the version is their top nibbles, the
+    /// system word's high and the graphics word's low.
+    /// </summary>
+    public static void WriteHeader(Span<byte> to, uint systemFlags, uint graphicsFlags)
+    {
+        BinaryPrimitives.WriteUInt32LittleEndian(to, Magic);
+        BinaryPrimitives.WriteUInt32LittleEndian(to[4..], systemFlags >> 28 << 4 | graphicsFlags >> 28);
+        BinaryPrimitives.WriteUInt32LittleEndian(to[8..], systemFlags);
+        BinaryPrimitives.WriteUInt32LittleEndian(to[12..], graphicsFlags);
+    }
+
+    /// <summary>
     /// The unpacked size of a resource without its header: the system part plus the graphics part.
     /// </summary>
     public static long PayloadSize(uint systemFlags, uint graphicsFlags) => Size(systemFlags) + Size(graphicsFlags);
