@@ -238,7 +238,10 @@ public partial class MainWindow : Window
         // after RevealPeds.
         if (!_manifest.DeviceUnlocked) { ShowKeyGate(); return; }
 
+        // A gate shown by an earlier refresh disabled these, so they are turned back on here too.
         _locked = false;
+        SearchBox.IsEnabled = LibraryBox.IsEnabled = true;
+        SelectAllBtn.IsEnabled = SelectNoneBtn.IsEnabled = true;
         FillLibraries();
         PedsList.ItemsSource = _rows;
         CatalogueNote.Visibility = Visibility.Collapsed;
@@ -519,7 +522,7 @@ public partial class MainWindow : Window
             var installed = BuildRecord.Load(_settings.GtaPath).Peds;
             check = await _api.RebuildCheckAsync(installed, picked.Select(r => r.Ped.Id), default);
         }
-        catch (ApiException ex)
+        catch (Exception ex)
         {
             SetBusy(false, "");
             Complain(ex);
@@ -575,7 +578,8 @@ public partial class MainWindow : Window
             _key = key;
             _reservation = reservation.Reservation;
         }
-        catch (ApiException ex)
+        // Any failure, not only an API error, clears the busy state with the message shown.
+        catch (Exception ex)
         {
             SetBusy(false, "");
             StatusLine.Text = ex.Message;

@@ -117,6 +117,12 @@ public class RpfTests
         Assert.Equal("Already registered.", DlcList.Register(path));
         DlcList.Rollback(path);
         Assert.Equal(original, Stored());
+        // A game update that changes the list is what the next Register backs up and Rollback restores.
+        WriteUpdateRpf(path, list.Replace("</Paths>", "\t<Item>dlcpacks:/mpsum2/</Item>\n\t</Paths>"));
+        var updated = Stored();
+        DlcList.Register(path);
+        DlcList.Rollback(path);
+        Assert.Equal(updated, Stored());
 
         var broken = Temp("broken.rpf");
         WriteUpdateRpf(broken, "<SMandatoryPacksData><Item>dlcpacks:/a/</Item></SMandatoryPacksData>");

@@ -58,7 +58,12 @@ public static class GtaLocator
             string? value = null;
             // A missing key or denied access is skipped quietly so the next candidate is still
             // tried.
-            try { value = Registry.LocalMachine.OpenSubKey(key)?.GetValue("InstallFolder") as string; } catch { }
+            try
+            {
+                using var opened = Registry.LocalMachine.OpenSubKey(key);
+                value = opened?.GetValue("InstallFolder") as string;
+            }
+            catch { }
             if (!string.IsNullOrWhiteSpace(value)) yield return value;
         }
     }

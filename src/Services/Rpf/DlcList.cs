@@ -95,16 +95,12 @@ public static class DlcList
 
     private static string BackupPath => Path.Combine(AppPaths.Root, "dlclist.original.xml");
 
-    // The first version seen is kept and never overwritten. Registering twice must
-    // not make the backup a copy of our own edit, because then there is nothing left
-    // to roll back to.
+    // Register only gets here while our entry is missing, so the backup is never a copy of
+    // our own edit. It is written each time, so a list a game update has changed since an
+    // earlier Register is the one Rollback puts back.
     private static void SaveBackup(string xml)
     {
         AppPaths.EnsureCreated();
-        if (File.Exists(BackupPath))
-        {
-            return;
-        }
         File.WriteAllText(BackupPath, xml, new UTF8Encoding(true));
     }
 
@@ -114,8 +110,9 @@ public static class DlcList
         // so the trailing slash is not part of the match.
         var escaped = Regex.Escape(PackName);
         // The match ignores case, and one or more slashes of either kind count. So
-        // "DLCPACKS:\\custom_peds" is also treated as registered.
-        return Regex.IsMatch(xml, $@"dlcpacks:[\\/]+{escaped}[\\/]*",
+        // "DLCPACKS:\\custom_peds" is also treated as registered. Another pack whose name starts
+        // with ours, such as "custom_peds2", is not.
+        return Regex.IsMatch(xml, $@"dlcpacks:[\\/]+{escaped}(?![\w-])[\\/]*",
             RegexOptions.IgnoreCase);
     }
 
