@@ -327,7 +327,7 @@ public partial class App : Application
         var c = Services.SyteLorConfig.Load();
         // The command stops before any network call when the local config isn't ready, and prints
         // the reason it gives.
-        if (!c.Ready) { Console.WriteLine("AUTH: " + (c.Problem)); return; }
+        if (!c.Ready) { Console.WriteLine("AUTH: " + c.Problem); return; }
         Console.WriteLine("AUTH ok        " + c.Email + "   device " + c.DeviceId);
 
         using var api = new Services.Api.SyteLorApi(c);
@@ -664,7 +664,7 @@ public partial class App : Application
                     mismatch++;
                     // For a mismatch, the input closest in size is printed to help spot which file
                     // it should have been.
-                    var near = assets.Values.OrderBy(v => Math.Abs((long)v.Length - got.Length)).First();
+                    var near = assets.Values.OrderBy(v => Math.Abs(v.Length - got.Length)).First();
                     Console.WriteLine($"    MISMATCH {f.Path,-30} got {got.Length:N0} b, qareeb tareen input {near.Length:N0} b");
                 }
                 else checkedOk++;
@@ -1172,7 +1172,7 @@ public partial class App : Application
             string head = string.Join(' ', data.Take(8).Select(b => b.ToString("X2")));
             // This reads the first four bytes as a little-endian integer and compares them with
             // the "RSC7" magic. Anything shorter than four bytes counts as having no header.
-            bool rsc7 = data.Length >= 4 && BitConverter.ToUInt32(data, 0) == 0x37435352; // "RSC7"
+            bool rsc7 = data.Length >= 4 && BitConverter.ToUInt32(data, 0) == Services.Rpf.Rsc7.Magic;
             if (rsc7) hasHeader++; else noHeader++;
 
             Console.WriteLine($"{f.Name,-28} {f.CompressedSize,-8} 0x{f.Field8:X8}  0x{f.FieldC:X8}  {head}  {(rsc7 ? "HAAN" : "nahi")}");
@@ -1333,7 +1333,7 @@ public partial class App : Application
 
                 // Prefer an xml file as the target; otherwise take the first one.
                 target = baseline.Keys.FirstOrDefault(k => k.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
-                        ?? System.Linq.Enumerable.First(baseline.Keys);
+                        ?? baseline.Keys.First();
             }
 
             Console.WriteLine($"target: {target}   (baqi {baseline.Count - 1} files bhi check hongi)\n");

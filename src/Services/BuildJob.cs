@@ -33,7 +33,7 @@ public static class BuildJob
         // keep reaching the window.
         var (packPath, packBytes, listNote, count, menuOk, menuProblem, noOldName) = await Task.Run(() =>
         {
-            var units = Peds.PedUnitZip.LoadAll(selected);
+            var units = PedUnitZip.LoadAll(selected);
 
             progress.Report(new BuildStep("Building the pack…", 0.70));
             var dlc = DlcPack.Build(units, false);
@@ -76,7 +76,7 @@ public static class BuildJob
             // Names of peds without a legacy model, handed back so the caller can tell the user
             // about them.
             var noOld = selected.Where(p => string.IsNullOrWhiteSpace(p.LegacyModel)).Select(p => p.Name).ToList();
-            return (path, dlc.LongLength, list, selected.Count, menu.Ok, menu.Problem, (IReadOnlyList<string>)noOld);
+            return (path, dlc.LongLength, list, selected.Count, menu.Ok, menu.Problem, noOld);
         }, ct);
 
         // The key is only ticked off when both a key and a reservation were given; this runs after

@@ -39,10 +39,6 @@ public static class DlcList
             var xml = rpf.ExtractText(entry);
             return new Status(HasOurEntry(xml), true, "", xml);
         }
-        catch (NotSupportedException ex)
-        {
-            return new Status(false, false, ex.Message, null);
-        }
         catch (Exception ex)
         {
             return new Status(false, false, ex.Message, null);
@@ -133,8 +129,7 @@ public static class DlcList
 
         // Copy the indentation and slash of the last existing entry.
         var before = xml[..close];
-        var last = Regex.Matches(before, @"([ \t]*)<[Ii]tem>dlcpacks:([\\/])")
-                        .Cast<Match>().LastOrDefault();
+        var last = Regex.Matches(before, @"([ \t]*)<[Ii]tem>dlcpacks:([\\/])").LastOrDefault();
         // With no existing dlcpacks entry to copy, this falls back to 16 spaces and a forward
         // slash.
         var indent = last?.Groups[1].Value ?? "                ";
