@@ -385,11 +385,11 @@ public partial class App : Application
 
         // Reopening with the project's own reader proves the bytes just written parse back. The
         // nested peds.rpf is listed only when it exists.
-        using (var p1 = Services.Rpf.RpfReader.Open(outPath))
+        using (var reopened = Services.Rpf.RpfReader.Open(outPath))
         {
-            foreach (var e in p1.Entries) Console.WriteLine("     /" + e.Path);
-            if (p1.Find("peds.rpf") is { } pr)
-                using (var inner = Services.Rpf.RpfReader.OpenNested(p1, pr))
+            foreach (var e in reopened.Entries) Console.WriteLine("     /" + e.Path);
+            if (reopened.Find("peds.rpf") is { } pedsEntry)
+                using (var inner = Services.Rpf.RpfReader.OpenNested(reopened, pedsEntry))
                     foreach (var e in inner.Entries) Console.WriteLine("     /peds.rpf/" + e.Path);
         }
 
@@ -542,15 +542,15 @@ public partial class App : Application
         Console.WriteLine("  " + new string('-', 70));
         // Rows are sorted lightest first by texture size, so the heaviest peds end up at the
         // bottom of the table.
-        foreach (var r in rows.OrderBy(r => r.Item2))
-            Console.WriteLine($"  {r.Name,-22} {r.Item2 / 1024.0 / 1024,10:N1} MB {r.Item3 / 1024.0 / 1024,10:N1} MB   {r.Verdict}");
+        foreach (var r in rows.OrderBy(r => r.Textures))
+            Console.WriteLine($"  {r.Name,-22} {r.Textures / 1024.0 / 1024,10:N1} MB {r.Total / 1024.0 / 1024,10:N1} MB   {r.Verdict}");
 
         Console.WriteLine();
         // The counts match on the verdict text itself, so rewording a verdict above changes which
         // column it is counted in.
-        Console.WriteLine($"  theek: {rows.Count(r => r.Item4 == "theek")}   " +
-                          $"aazmane wali: {rows.Count(r => r.Item4.StartsWith("bhaari"))}   " +
-                          $"mushkil: {rows.Count(r => r.Item4.StartsWith("bohat") || r.Item4.StartsWith("KHATARNAK"))}");
+        Console.WriteLine($"  theek: {rows.Count(r => r.Verdict == "theek")}   " +
+                          $"aazmane wali: {rows.Count(r => r.Verdict.StartsWith("bhaari"))}   " +
+                          $"mushkil: {rows.Count(r => r.Verdict.StartsWith("bohat") || r.Verdict.StartsWith("KHATARNAK"))}");
     }
 
     /// <summary>
@@ -1232,14 +1232,14 @@ public partial class App : Application
 
             // 3. A combined pack — just what the little XML parser needs: a document, an
             //    element and text inside it.
-            string id =
+            string setup =
                 "<?xml version=\"1.0\" encoding=\"UTF-8\"?><SSetupData><deviceName>o_custom_peds</deviceName></SSetupData>";
             string content =
                 "<?xml version=\"1.0\" encoding=\"UTF-8\"?><CDataFileMgr__ContentsOfDataFileXml/>";
 
             var pack = new Services.Rpf.RpfBuilder();
             pack.Root.Add("content.xml", System.Text.Encoding.UTF8.GetBytes(content), compress: true);
-            pack.Root.Add("setup2.xml",  System.Text.Encoding.UTF8.GetBytes(id),      compress: true);
+            pack.Root.Add("setup2.xml",  System.Text.Encoding.UTF8.GetBytes(setup),   compress: true);
             // peds.rpf is added as a whole archive. The check further down expects it stored
             // without compression.
             pack.Root.AddArchive("peds.rpf", built);
@@ -1262,7 +1262,7 @@ public partial class App : Application
             var m = rpf.Find("content.xml");
             Check("content.xml wahi hai", m != null && rpf.ExtractText(m) == content);
             var x = rpf.Find("setup2.xml");
-            Check("setup2.xml wahi hai",  x != null && rpf.ExtractText(x) == id);
+            Check("setup2.xml wahi hai",  x != null && rpf.ExtractText(x) == setup);
 
             var p = rpf.Find("peds.rpf");
             Check("peds.rpf raw stored hai", p != null && !p.IsCompressed);
@@ -1394,7 +1394,7 @@ public partial class App : Application
                 {
                     // Opening every nested archive again shows the appended block didn't overwrite
                     // or move any archive's data.
-                    try { using var _ = Services.Rpf.RpfReader.OpenNested(rpf, nested); Check("nested " + nested.Name + " khul gayi", true, $"{_.EntryCount} entries"); }
+                    try { using var opened = Services.Rpf.RpfReader.OpenNested(rpf, nested); Check("nested " + nested.Name + " khul gayi", true, $"{opened.EntryCount} entries"); }
                     catch (Exception e) { Check("nested " + nested.Name + " khul gayi", false, e.Message); }
                 }
             }
@@ -1577,8 +1577,8 @@ public partial class App : Application
             {
                 // want is a long, but an array index can't go past int, so this relies on
                 // resources staying under 2 GB.
-                byte[] out2 = new byte[want];
-                Array.Copy(raw, 0, out2, 0, 16);
+                byte[] expanded = new byte[want];
+                Array.Copy(raw, 0, expanded, 0, 16);
                 using var input = new MemoryStream(raw, 16, raw.Length - 16, writable: false);
                 using var ds = new System.IO.Compression.DeflateStream(input, System.IO.Compression.CompressionMode.Decompress);
                 long got = 0;
@@ -1586,14 +1586,14 @@ public partial class App : Application
                 // reading until the payload is full or the stream ends.
                 while (got < p)
                 {
-                    int r = ds.Read(out2, 16 + (int)got, (int)(p - got));
+                    int r = ds.Read(expanded, 16 + (int)got, (int)(p - got));
                     if (r <= 0) break;
                     got += r;
                 }
                 // A stream that ends early leaves a short body, and the ped is reported as failed
                 // rather than written truncated.
                 if (got != p) throw new InvalidDataException($"{Path.GetFileName(disk)}: {got:N0} bytes khule, {p:N0} chahiye the — file adhoori hai");
-                assets[rel] = out2;
+                assets[rel] = expanded;
             }
         }
 
@@ -1750,10 +1750,7 @@ public partial class App : Application
             // A ped already written out keeps the model name its ped.json carries, unless that
             // is just its own original name. Falls back to a fresh random name for a new ped.
             // When nothing changed, the version stays as it was instead of being bumped.
-            var existing        = ReadExistingUnit(Path.Combine(outFolder, pedId + ".zip"));
-            string existingModel = existing.Model;
-            string existingVer   = existing.Version;
-            var oldAssets       = existing.Assets;
+            var (existingModel, existingVer, oldAssets) = ReadExistingUnit(Path.Combine(outFolder, pedId + ".zip"));
 
             // A carried-over model that is only the cleaned original name isn't reused. The ped
             // gets a random name unless KeepName asks for the original.
@@ -1789,7 +1786,7 @@ public partial class App : Application
                 var pf = read();
 
                 // Files kept in a folder are exactly what gets written out as streamed.
-                bool wasInPlace = pf.Assets.Keys.Any(k => k.Contains('/'));              // files in a folder: written as streamed
+                bool inFolder = pf.Assets.Keys.Any(k => k.Contains('/'));              // files in a folder: written as streamed
                 bool wasStreamed = pf.Assets.Keys.Any(k => k.EndsWith(".yld", StringComparison.OrdinalIgnoreCase));
 
                 // A ped whose name appears as text inside its own data is renamed by patching
@@ -1824,14 +1821,14 @@ public partial class App : Application
 
                 // A ped that came out byte-for-byte identical keeps its version — no reason to
                 // make every installed copy invalid. A real change bumps the patch number.
-                bool changed2 = oldAssets != null && !SameAssets(oldAssets, pf.Assets, model);
+                bool unitChanged = oldAssets != null && !SameAssets(oldAssets, pf.Assets, model);
                 // A new ped starts at 1.0.0, an unchanged one keeps its version, and a changed one
                 // goes from 1.0.3 to 1.0.4.
-                string version = changed2 ? BumpPatch(existingVer) : existingVer.Length > 0 ? existingVer : "1.0.0";
-                if (changed2) changed.Add($"{displayName}  (v{existingVer} → v{version})");
+                string version = unitChanged ? BumpPatch(existingVer) : existingVer.Length > 0 ? existingVer : "1.0.0";
+                if (unitChanged) changed.Add($"{displayName}  (v{existingVer} → v{version})");
 
                 WriteUnitZip(outFolder, pedId, displayName, model,
-                             "male", wasInPlace, pf.Assets, pedName, thumb, pedName,
+                             "male", inFolder, pf.Assets, pedName, thumb, pedName,
                              version, pf.Flags, pf.Verbatim);
                 // Only peds written successfully get a legacy line. Skipped and failed ones are
                 // left out.
