@@ -13,7 +13,7 @@ public static class DlcPack
 
     /// <summary>Where the pack goes under the game folder (mods, so the original files stay untouched).</summary>
     public static string PackPath(string gtaPath) =>
-        Path.Combine(gtaPath, "mods", "update", "x64", "dlcpacks", "custom_peds", "dlc.rpf");
+        Path.Combine(gtaPath, "mods", "update", "x64", "dlcpacks", DlcList.PackName, "dlc.rpf");
 
     /// <summary>
     /// The bytes of dlc.rpf. emptyMeta leaves peds.meta without a single ped, to tell a broken
@@ -80,10 +80,10 @@ public static class DlcPack
 
     private static byte[] Text(string s) => new UTF8Encoding(false).GetBytes(s);
 
-    private const string Setup2 = """
+    private const string Setup2 = $"""
         <?xml version="1.0" encoding="UTF-8"?>
         <SSetupData>
-          <deviceName>o_custom_peds</deviceName>
+          <deviceName>{Device}</deviceName>
           <datFile>content.xml</datFile>
           <timeStamp>01/01/2024 00:00:00</timeStamp>
           <nameHash>custom_peds</nameHash>

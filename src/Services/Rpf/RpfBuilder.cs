@@ -105,9 +105,9 @@ public sealed class RpfBuilder
         at[2] = (byte)(value >> 16);
     }
 
-    private static int Align(int n, int to) => (n + to - 1) / to * to;
+    internal static int Align(int n, int to) => (n + to - 1) / to * to;
 
-    private static long Align(long n, int to) => (n + to - 1) / to * to;
+    internal static long Align(long n, int to) => (n + to - 1) / to * to;
 }
 
 /// <summary>A folder of the archive being built.</summary>

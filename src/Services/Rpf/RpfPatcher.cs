@@ -25,8 +25,8 @@ public static class RpfPatcher
 
         using var file = new FileStream(archivePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
         var inPlace = stored.Length <= heldBlocks * 512;
-        var offset = inPlace ? entry.Offset : (file.Length + 511) / 512 * 512;
-        var padded = new byte[(stored.Length + 511) / 512 * 512];
+        var offset = inPlace ? entry.Offset : RpfBuilder.Align(file.Length, 512);
+        var padded = new byte[RpfBuilder.Align(stored.Length, 512)];
         stored.CopyTo(padded, 0);
         file.Position = offset;
         file.Write(padded);
